@@ -53,7 +53,7 @@ class ZipImport {
                     File.WriteAllLines(args[2], list, Encoding.UTF8);
                     return 0;
                 }
-                string dest = Path.GetFullPath(args[2]);
+                string dest = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[2]));
                 if (Directory.Exists(dest) || File.Exists(dest)) throw new Exception("The temporary extraction destination already exists.");
                 Directory.CreateDirectory(dest);
                 dest = dest + Path.DirectorySeparatorChar;
